@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows;
 
-using Alnotor.CyrillicCodePages;
 using Alnotor.Infrastructure.Configuration;
 
 

@@ -5,15 +5,13 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using System.Windows.Shapes;
-using Clev;
 using Alnotor.Infrastructure.Configuration;
 using System.Collections.ObjectModel;
 
-using Alnotor.CyrillicCodePages;
 
-using ShellLink;
 
 namespace Alnotor.Infrastructure.Forms
 {
