@@ -64,3 +64,29 @@ public class Callback : ITemplateInstallCallback {
         return callback = options.OutputAssembly;
     }
 }
+
+static class Ui
+{
+    /// <summary>Runs the body on its own STA thread, as a program's Main would, and rethrows its failure.</summary>
+    public static void Run(Action body, int timeoutMs = 60000)
+    {
+        Exception error = null;
+        var thread = new System.Threading.Thread(() => { try { body(); } catch (Exception ex) { error = ex; } });
+        thread.SetApartmentState(System.Threading.ApartmentState.STA);
+        thread.Start();
+        if (!thread.Join(timeoutMs)) throw new TimeoutException("the form did not close");
+        if (error != null) throw new Exception(error.Message, error);
+    }
+
+    public static System.Windows.Forms.Control Find(System.Windows.Forms.Control form, string name) => form.Controls.Find(name, true)[0];
+
+    public static void Click(System.Windows.Forms.Control form, string name) => ((System.Windows.Forms.Button)Find(form, name)).PerformClick();
+
+    /// <summary>Calls the check every 100 ms on the form's thread until it returns true.</summary>
+    public static void Poll(Func<bool> check)
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 100 };
+        timer.Tick += delegate { if (check()) timer.Dispose(); };
+        timer.Start();
+    }
+}
