@@ -76,7 +76,8 @@ namespace Alnotor.Warehouse.Compact
 			TopMost = true;
 
             base.OnLoad(e);
-            AfterOnLoad();
+            // Run once the form is up, so that the forms it opens stand over it and it may close.
+            BeginInvoke(new System.Windows.Forms.MethodInvoker(AfterOnLoad));
 		}
 
 		protected override void OnClosed(EventArgs e)
@@ -312,6 +313,7 @@ namespace Alnotor.Warehouse.Compact
                 }
                 if (startOnExitHandler)
                 {
+                    startOnExitHandler = false;
                     if (FormStack.Session["ChangeApp"] != null && (bool)FormStack.Session["ChangeApp"])
                     {
                         MainApp.CurrentApp = null;
