@@ -44,28 +44,54 @@ namespace Alnotor.Warehouse.Compact
     }
 
     /// <summary>
-    /// Asks for a password or a scanned barcode and finds the user whose password it is.
+    /// A login form: it sets Session["currentUser"]; closed with no user chosen, the client ends.
     /// </summary>
-    public class BarcodeLoginForm : CompactForm
+    public class UserLoginForm : CompactForm
     {
-        private readonly TextBox passwordBox;
-        private readonly System.Windows.Forms.Label errorLabel;
+        protected TextBox passwordBox;
+        protected System.Windows.Forms.Label errorLabel;
         private bool switching;
 
-        public BarcodeLoginForm() : base(LR.Get("Вход"))
+        protected UserLoginForm() : base(LR.Get("Вход"))
         {
             FormStack.Session["currentUser"] = null;
-            AddLabel(LR.Get("Отсканируйте штрихкод или введите пароль:"));
+        }
+
+        protected void AddPasswordBox()
+        {
             passwordBox = Add(new TextBox { PasswordChar = '*' }, "passwordBox");
             errorLabel = AddLabel("", "errorLabel");
             errorLabel.ForeColor = Color.DarkRed;
-            AcceptButton = AddButton("loginButton", LR.Get("Войти"), delegate { Login(); });
-            AddButton("byNameButton", LR.Get("Вход по имени"), delegate
+        }
+
+        protected void SwitchTo(Type form)
+        {
+            switching = true;
+            FormStack.Show(form);
+            Close();
+        }
+
+        protected override void OnFormClosing(FormClosingEventArgs e)
+        {
+            if (FormStack.Session["currentUser"] == null && !switching)
             {
-                switching = true;
-                FormStack.Show(typeof(LoginForm));
-                Close();
-            });
+                FormStack.Session["EndApp"] = "true";
+            }
+            base.OnFormClosing(e);
+        }
+    }
+
+    /// <summary>
+    /// Asks for a password or a scanned barcode and finds the user whose password it is.
+    /// </summary>
+    public class BarcodeLoginForm : UserLoginForm
+    {
+        public BarcodeLoginForm()
+        {
+            AddLabel(LR.Get("Отсканируйте штрихкод или введите пароль:"));
+            AddPasswordBox();
+            AcceptButton = AddButton("loginButton", LR.Get("Войти"), delegate { Login(); });
+            AddButton("byNameButton", LR.Get("Вход по имени"), delegate { SwitchTo(typeof(LoginForm)); });
             AddButton("exitButton", LR.Get("Выход"), delegate { Close(); });
         }
 
@@ -86,47 +112,24 @@ namespace Alnotor.Warehouse.Compact
             FormStack.Session["currentUser"] = users[0];
             Close();
         }
-
-        /// <summary>
-        /// Closed with no user chosen, the client ends.
-        /// </summary>
-        protected override void OnFormClosing(FormClosingEventArgs e)
-        {
-            if (FormStack.Session["currentUser"] == null && !switching)
-            {
-                FormStack.Session["EndApp"] = "true";
-            }
-            base.OnFormClosing(e);
-        }
     }
 
     /// <summary>
     /// A choice of the user by name, with the password.
     /// </summary>
-    public class LoginForm : CompactForm
+    public class LoginForm : UserLoginForm
     {
         private readonly ComboBox userBox;
-        private readonly TextBox passwordBox;
-        private readonly System.Windows.Forms.Label errorLabel;
-        private bool switching;
 
-        public LoginForm() : base(LR.Get("Вход"))
+        public LoginForm()
         {
-            FormStack.Session["currentUser"] = null;
             AddLabel(LR.Get("Пользователь:"));
             userBox = Add(new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList }, "userBox");
             userBox.Items.AddRange(Environment.Users.ToArray());
             AddLabel(LR.Get("Пароль:"));
-            passwordBox = Add(new TextBox { PasswordChar = '*' }, "passwordBox");
-            errorLabel = AddLabel("", "errorLabel");
-            errorLabel.ForeColor = Color.DarkRed;
+            AddPasswordBox();
             AcceptButton = AddButton("loginButton", LR.Get("Войти"), delegate { Login(); });
-            AddButton("backButton", LR.Get("Назад"), delegate
-            {
-                switching = true;
-                FormStack.Show(typeof(BarcodeLoginForm));
-                Close();
-            });
+            AddButton("backButton", LR.Get("Назад"), delegate { SwitchTo(typeof(BarcodeLoginForm)); });
         }
 
         private void Login()
@@ -144,15 +147,6 @@ namespace Alnotor.Warehouse.Compact
             }
             FormStack.Session["currentUser"] = user;
             Close();
-        }
-
-        protected override void OnFormClosing(FormClosingEventArgs e)
-        {
-            if (FormStack.Session["currentUser"] == null && !switching)
-            {
-                FormStack.Session["EndApp"] = "true";
-            }
-            base.OnFormClosing(e);
         }
     }
 
