@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using Alnotor;
 using Alnotor.Infrastructure;
+using Alnotor.Infrastructure.Configuration;
 using Xunit;
 
 public class LibraryTests
@@ -127,6 +128,42 @@ public class LibraryTests
         string folder = Helpers.NewFolder();
         AppTemplateFile.ExtractByXml(file, "OnRemoteInstall.xml", folder, null);
         Assert.Equal(new[] { "remote.txt" }, Directory.GetFileSystemEntries(folder).Select(Path.GetFileName));
+    }
+
+    [Fact]
+    public void RemoteServerDescribesItsBase()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var server = new System.Net.HttpListener();
+        server.Prefixes.Add("http://localhost:" + port + "/");
+        server.Start();
+        string path = null;
+        server.BeginGetContext(r =>
+        {
+            var context = server.EndGetContext(r);
+            path = context.Request.Url.AbsolutePath;
+            byte[] body = System.Text.Encoding.UTF8.GetBytes("<AppInstanceInfo><Id>s1</Id><AppId>shop</AppId>" + Helpers.Description("shop", "Магазин", "3.0") + "</AppInstanceInfo>");
+            context.Response.OutputStream.Write(body, 0, body.Length);
+            context.Response.Close();
+        }, null);
+        var info = AppInstanceInfo.Deserialize(ManagerService.CreateManagerService("http://localhost:" + port).GetServerAppInstanceById("s1"));
+        server.Stop();
+        Assert.Equal("/AppInstances/s1", path);
+        Assert.Equal("3.0", info.AppDescription.AppVersion);
+    }
+
+    [Fact]
+    public void ProgramsAreFoundInTheBaseThenBesideTheManager()
+    {
+        var inst = Base("Программы");
+        Assert.Equal(Path.Combine(Helpers.TestDir, "WHClient.exe"), inst.Folders.FavoriteWinClientExePath);
+        Directory.CreateDirectory(Path.Combine(inst.Folder, "bin"));
+        File.WriteAllText(Path.Combine(inst.Folder, "bin", "WHClient.exe"), "");
+        Assert.Equal(Path.Combine(inst.Folder, "bin", "WHClient.exe"), inst.Folders.FavoriteWinClientExePath);
+        Assert.Equal("", inst.Folders.FavoriteControlPanelExePath);
     }
 
     [Fact]
