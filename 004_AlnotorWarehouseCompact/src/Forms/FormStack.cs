@@ -53,16 +53,7 @@ namespace Alnotor.Warehouse.Compact
                 var closed = Closed;
                 if (closed != null)
                 {
-                    // Raised once the form has finished closing, so that a handler may close the owner.
-                    MethodInvoker raise = delegate { closed(form, EventArgs.Empty); };
-                    if (OwnerForm != null && OwnerForm.IsHandleCreated)
-                    {
-                        OwnerForm.BeginInvoke(raise);
-                    }
-                    else
-                    {
-                        raise();
-                    }
+                    closed(form, EventArgs.Empty);
                 }
             };
             if (OwnerForm != null)
