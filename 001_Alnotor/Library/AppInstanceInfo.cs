@@ -42,17 +42,20 @@ namespace Alnotor.Infrastructure
             {
                 return null;
             }
-            return SearchEarlyConnectedApps().FirstOrDefault(i => i.Id == id);
+            AppInstance instance = new AppsManager().GetAppInstances(true).FirstOrDefault(i => i.Id == id);
+            return instance == null ? null : FromInstance(instance);
         }
 
         public static AppInstanceInfoList SearchEarlyConnectedApps()
         {
             var list = new AppInstanceInfoList();
-            foreach (AppInstance instance in new AppsManager().GetAppInstances(true))
-            {
-                list.Add(new AppInstanceInfo { Id = instance.Id, Name = instance.Name, AppId = instance.AppId, Folder = instance.Folder, AppDescription = instance.GetAppDescription() });
-            }
+            list.AddRange(new AppsManager().GetAppInstances(true).Select(FromInstance));
             return list;
+        }
+
+        private static AppInstanceInfo FromInstance(AppInstance instance)
+        {
+            return new AppInstanceInfo { Id = instance.Id, Name = instance.Name, AppId = instance.AppId, Folder = instance.Folder, AppDescription = instance.GetAppDescription() };
         }
     }
 }

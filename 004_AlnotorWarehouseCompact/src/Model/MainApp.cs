@@ -18,7 +18,9 @@ namespace Alnotor.Warehouse
 
         public static string ArgumentsAppInstanceId;
 
-        public static ClientConfiguration Configuration = new ClientConfiguration(Path.Combine(PathConfiguration.MainPath, "config.xml"));
+        private static readonly string configurationPath = Path.Combine(PathConfiguration.MainPath, "config.xml");
+
+        public static ClientConfiguration Configuration = new ClientConfiguration(configurationPath);
 
         /// <summary>
         /// The last error of the start or of opening a base, shown by ShowErrorForm.
@@ -59,7 +61,7 @@ namespace Alnotor.Warehouse
         {
             try
             {
-                Configuration = ClientConfiguration.Load(Path.Combine(PathConfiguration.MainPath, "config.xml"));
+                Configuration = ClientConfiguration.Load(configurationPath);
                 FormControl.NoMenuMode = Configuration.AppSettings.GetBoolean("noMenuMode");
                 FormOptions.Kiosk = Configuration.AppSettings.GetBoolean("kiosk");
                 IsDebug = Configuration.AppSettings.GetBoolean("debug");
