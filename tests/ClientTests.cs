@@ -16,12 +16,13 @@ public class ClientTests
 {
     static readonly MethodInfo main = typeof(Start).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
     static readonly string logFile = Path.Combine(Helpers.TestDir, "log.txt");
+    static readonly string configFile = Path.Combine(Helpers.TestDir, "config.xml");
     readonly long logStart;
 
     public ClientTests()
     {
         Helpers.ResetBases();
-        File.Delete(Path.Combine(Helpers.TestDir, "config.xml"));
+        File.Delete(configFile);
         logStart = File.Exists(logFile) ? new FileInfo(logFile).Length : 0;
     }
 
@@ -50,7 +51,7 @@ public class ClientTests
     }
 
     static void Config(string appSettings, string network = "") =>
-        File.WriteAllText(Path.Combine(Helpers.TestDir, "config.xml"), $"<configuration><appSettings>{appSettings}</appSettings><network>{network}</network></configuration>");
+        File.WriteAllText(configFile, $"<configuration><appSettings>{appSettings}</appSettings><network>{network}</network></configuration>");
 
     static string Add(string key, string value) => $"<add key='{key}' value='{value}'/>";
 
@@ -75,6 +76,7 @@ public class ClientTests
         typeof(FormStack).GetField("Closed", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         FormStack.OwnerForm = null;
         MainApp.ArgumentsAppInstanceId = null;
+        MainApp.Configuration = new ClientConfiguration(null);
         int step = 0;
         Exception failure = null;
         var driver = new Thread(() =>
@@ -132,7 +134,7 @@ public class ClientTests
         Assert.Equal("Menu", menu);
         Assert.True(secondReturned);
         Assert.Equal(inst.Id, MainApp.CurrentApp.Id);
-        Assert.True(File.Exists(Path.Combine(Helpers.TestDir, "config.xml")));
+        Assert.True(File.Exists(configFile));
     }
 
     [Fact]
@@ -149,15 +151,23 @@ public class ClientTests
     }
 
     [Fact]
-    public void UnreadableBaseShowsItsErrorAndReturnsToTheChoice()
+    public void UnreadableBaseOrConfigurationShowsItsErrorAndReturnsToTheChoice_TheConfigurationIsLeftAsItWas()
     {
         var inst = Base(User("1", ""));
         File.WriteAllText(Path.Combine(inst.Folder, "environment.xml"), "<broken");
         string error = null;
-        RunClient(new[] { "/id", inst.Id },
+        var steps = new (Type, Action<Form>)[]
+        {
             (typeof(ShowErrorForm), f => { error = Text(f, "errorLabel"); Ui.Click(f, "okButton"); }),
-            (typeof(AppSelectionForm), Press("exitButton")));
+            (typeof(AppSelectionForm), Press("exitButton"))
+        };
+        RunClient(new[] { "/id", inst.Id }, steps);
         Assert.Contains(inst.Name, error);
+
+        File.WriteAllText(configFile, "<broken");
+        RunClient(new[] { "/id", inst.Id }, steps);
+        Assert.StartsWith("Ошибка чтения настроек клиента", error);
+        Assert.Equal("<broken", File.ReadAllText(configFile));
     }
 
     [Fact]

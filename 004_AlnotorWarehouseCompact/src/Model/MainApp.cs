@@ -20,7 +20,7 @@ namespace Alnotor.Warehouse
 
         private static readonly string configurationPath = Path.Combine(PathConfiguration.MainPath, "config.xml");
 
-        public static ClientConfiguration Configuration = new ClientConfiguration(configurationPath);
+        public static ClientConfiguration Configuration = new ClientConfiguration(null);
 
         /// <summary>
         /// The last error of the start or of opening a base, shown by ShowErrorForm.
@@ -185,9 +185,15 @@ namespace Alnotor.Warehouse
             }
         }
 
+        /// <summary>
+        /// Saves nothing without a path, as before config.xml is read: an unreadable one stays.
+        /// </summary>
         public void SaveDocument()
         {
-            document.Save(path);
+            if (path != null)
+            {
+                document.Save(path);
+            }
         }
     }
 
