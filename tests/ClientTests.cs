@@ -276,6 +276,21 @@ public class ClientTests
     }
 
     [Fact]
+    public void AutorunIsTurnedOffAtExitWhenTheUserAgrees()
+    {
+        var inst = Base(User("1", "", "w1"));
+        Config(Add("askAboutAutorun", "true"));
+        File.WriteAllText("MobileSMARTS.lnk", "");
+        RunClient(new[] { "/id", inst.Id },
+            (typeof(MainForm), Press("exitButton")),
+            (typeof(Alnotor.CompactForms.MessageBox), f => { Assert.Equal("Да", Text(f, "button1")); Ui.Click(f, "button1"); }));
+        Assert.False(File.Exists("MobileSMARTS.lnk"));
+        var settings = ClientConfiguration.Load(configFile).AppSettings;
+        Assert.Equal("false", settings["askAboutAutorun"]);
+        Assert.Equal("false", settings["autorun"]);
+    }
+
+    [Fact]
     public void MenuIsLeftOutInNoMenuAndKioskModes()
     {
         var inst = Base(User("1", "", "w1"));
