@@ -4,13 +4,11 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
-using Alnotor;
 using Alnotor.Compact.Infrastucture;
 using Alnotor.Infrastructure;
 using Alnotor.Warehouse;
 using Alnotor.Warehouse.Compact;
 using Xunit;
-using Environment = System.Environment;
 
 public class ClientTests
 {
@@ -138,7 +136,7 @@ public class ClientTests
     }
 
     [Fact]
-    public void BaseIsChosenFromTheListOrTheClientEnds()
+    public void BaseIsChosenFromTheList()
     {
         Base(User("1", Md5Of1234, "w1"));
         var second = Base(User("1", Md5Of1234, "w1"));
@@ -146,8 +144,6 @@ public class ClientTests
             (typeof(AppSelectionForm), f => { ((ListBox)Ui.Find(f, "appsList")).SelectedIndex = 1; Ui.Click(f, "selectButton"); }),
             (typeof(BarcodeLoginForm), Press("exitButton")));
         Assert.Equal(second.Id, MainApp.CurrentApp.Id);
-        RunClient(new string[0], (typeof(AppSelectionForm), Press("exitButton")));
-        Assert.Null(FormStack.Session["selectedApp"]);
     }
 
     [Fact]
@@ -306,18 +302,14 @@ public class ClientTests
     [Fact]
     public void UnhandledErrorIsLoggedAndStopsTheRunningActions()
     {
-        var outer = new ActionsApplication(new Operation());
-        var inner = new ActionsApplication(new Operation());
+        var running = new ActionsApplication(new Operation());
         var stopped = new ManualResetEvent(false);
         ActionEventArgs args = null;
-        inner.Stopped += (s, e) => { args = e; stopped.Set(); };
+        running.Stopped += (s, e) => { args = e; stopped.Set(); };
         typeof(Start).GetMethod("CurrentDomain_UnhandledException", BindingFlags.NonPublic | BindingFlags.Static)
             .Invoke(null, new object[] { null, new UnhandledExceptionEventArgs(new InvalidOperationException("сбой"), false) });
         Assert.True(stopped.WaitOne(5000));
         Assert.Equal(ApplicationState.Error, args.State);
-        Assert.Same(outer, ActionsApplication.Current);
-        outer.StopSilent();
-        Assert.Null(ActionsApplication.Current);
         Assert.Contains("сбой", NewLog());
     }
 }

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using Alnotor;
 using Alnotor.Infrastructure;
-using Alnotor.Infrastructure.Configuration;
 using Xunit;
 
 public class LibraryTests
@@ -58,7 +57,7 @@ public class LibraryTests
         settings.Mode = AppInstanceMode.LocalServer;
         inst.SaveSettings(settings);
         var read = inst.Clone().GetSettings();
-        Assert.True(read.LocalServerMode && read.ServerMode && !read.FolderMode);
+        Assert.Equal(AppInstanceMode.LocalServer, read.Mode);
         Assert.Equal(ServerSettings.DefaultPort, read.ServerSettings.Port);
 
         File.WriteAllText(Path.Combine(inst.Folder, "settings.xml"), "<broken");

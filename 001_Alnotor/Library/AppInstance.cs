@@ -31,7 +31,6 @@ namespace Alnotor.Infrastructure
 
         public void SaveSettings(AppInstanceSettings settings)
         {
-            Directory.CreateDirectory(Folder);
             settings.Save(Path.Combine(Folder, "settings.xml"));
             CacheSettings = settings;
         }

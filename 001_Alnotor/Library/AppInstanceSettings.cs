@@ -14,7 +14,7 @@ namespace Alnotor.Infrastructure
 
     public class ServerSettings
     {
-        public const int DefaultPort = 10501;
+        public const int DefaultPort = 8000;
 
         public int Port { get; set; } = DefaultPort;
 

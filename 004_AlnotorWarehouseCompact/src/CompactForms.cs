@@ -26,16 +26,8 @@ namespace Alnotor.CompactForms
 
         public static DialogResult Show(string text, string caption, MessageBoxButtons buttons, string[] buttonTexts, MessageBoxDefaultButton defaultButton)
         {
-            DialogResult[] results;
-            switch (buttons)
-            {
-                case MessageBoxButtons.OKCancel: results = new[] { DialogResult.OK, DialogResult.Cancel }; break;
-                case MessageBoxButtons.YesNo: results = new[] { DialogResult.Yes, DialogResult.No }; break;
-                case MessageBoxButtons.YesNoCancel: results = new[] { DialogResult.Yes, DialogResult.No, DialogResult.Cancel }; break;
-                case MessageBoxButtons.RetryCancel: results = new[] { DialogResult.Retry, DialogResult.Cancel }; break;
-                case MessageBoxButtons.AbortRetryIgnore: results = new[] { DialogResult.Abort, DialogResult.Retry, DialogResult.Ignore }; break;
-                default: results = new[] { DialogResult.OK }; break;
-            }
+            DialogResult[] results = buttons == MessageBoxButtons.YesNoCancel
+                ? new[] { DialogResult.Yes, DialogResult.No, DialogResult.Cancel } : new[] { DialogResult.OK };
             using (var box = new MessageBox())
             {
                 box.Text = caption;

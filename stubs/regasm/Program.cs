@@ -1,6 +1,5 @@
 // Stand-in for the .NET Framework's regasm.exe: it registers nothing, it only appends its
 // command line to regasm.log in its working folder, so a try shows what it was asked to do.
-using System;
 using System.IO;
 
 class Program

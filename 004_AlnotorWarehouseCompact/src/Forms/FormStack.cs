@@ -32,12 +32,12 @@ namespace Alnotor.Warehouse.Compact
             get { return stack.Count; }
         }
 
-        public static Form Show(Type type)
+        public static void Show(Type type)
         {
-            return Show(type, true);
+            Show(type, true);
         }
 
-        public static Form Show(Type type, bool visible)
+        public static void Show(Type type, bool visible)
         {
             if (OwnerForm != null && OwnerForm != endingOwner)
             {
@@ -71,7 +71,6 @@ namespace Alnotor.Warehouse.Compact
                 // A hidden form still gets its handle, so that it can run and close.
                 form.Handle.ToString();
             }
-            return form;
         }
     }
 }

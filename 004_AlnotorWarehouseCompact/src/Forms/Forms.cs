@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using Alnotor.Infrastructure;
-using Environment = Alnotor.Warehouse.Environment;
 
 namespace Alnotor.Warehouse.Compact
 {

@@ -13,11 +13,9 @@ namespace Alnotor.Warehouse
     {
         public ActionEventArgs(string message, ApplicationState state)
         {
-            Message = message;
             State = state;
         }
 
-        public string Message { get; private set; }
         public ApplicationState State { get; private set; }
     }
 

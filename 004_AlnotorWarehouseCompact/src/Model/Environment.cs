@@ -89,7 +89,7 @@ namespace Alnotor.Warehouse
         public WarehouseInfo GetWarehouse(int index)
         {
             string id = WarehouseIds[index];
-            return Environment.Warehouses.Find(w => w.Id == id) ?? new WarehouseInfo { Id = id, Name = id };
+            return Environment.Warehouses.Find(w => w.Id == id);
         }
 
         public override string ToString()

@@ -11,8 +11,6 @@ using System.Windows.Shapes;
 using Alnotor.Infrastructure.Configuration;
 using System.Collections.ObjectModel;
 
-
-
 namespace Alnotor.Infrastructure.Forms
 {
     /// <summary>
