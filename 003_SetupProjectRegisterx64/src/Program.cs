@@ -10,7 +10,7 @@ namespace SetupProject.Register.x64
         static void Main(string[] args)
         {
             // An empty array still passes this check; args[0] or a missing args[1] then throws,
-            // and the outer catch swallows it.
+            // and the outer catch turns it into a failing exit code.
             if (args == null)
             { return; }
 
@@ -39,13 +39,17 @@ namespace SetupProject.Register.x64
                         proc.EnableRaisingEvents = true;
                         try
                         {
-                            // This process neither waits for the tool nor reads the redirected
-                            // output, so it may exit before registration finishes.
+                            // The redirected output is drained while this process waits for the
+                            // tool, whose exit code becomes this process's own.
                             proc.Start();
+                            proc.BeginOutputReadLine();
+                            proc.BeginErrorReadLine();
+                            proc.WaitForExit();
+                            Environment.ExitCode = proc.ExitCode;
                         }
                         catch (Exception)
                         {
-
+                            Environment.ExitCode = 1;
                         }
                         break;
 
@@ -62,10 +66,14 @@ namespace SetupProject.Register.x64
                         try
                         {
                             proc.Start();
+                            proc.BeginOutputReadLine();
+                            proc.BeginErrorReadLine();
+                            proc.WaitForExit();
+                            Environment.ExitCode = proc.ExitCode;
                         }
                         catch (Exception)
                         {
-
+                            Environment.ExitCode = 1;
                         }
                         break;
 
@@ -75,6 +83,7 @@ namespace SetupProject.Register.x64
             }
             catch
             {
+                Environment.ExitCode = 1;
             }
         }
     }
