@@ -133,6 +133,13 @@ public class ClientTests
         Assert.True(secondReturned);
         Assert.Equal(inst.Id, MainApp.CurrentApp.Id);
         Assert.True(File.Exists(configFile));
+
+        // A start that ends at once still takes the splash down: its thread would keep the client alive.
+        Ui.Run(() => { using (var form = new BaseForm()) form.RemoveSplashScreen(); });
+        Thread.Sleep(500);
+        var splashes = Application.OpenForms.OfType<Splash>().ToList();
+        splashes.ForEach(s => s.Invoke(new EventHandler(s.KillMe)));
+        Assert.Empty(splashes);
     }
 
     [Fact]

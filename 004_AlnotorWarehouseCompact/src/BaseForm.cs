@@ -23,15 +23,17 @@ namespace Alnotor.Warehouse.Compact
         private bool startOnStartHandler = false;
         private bool startOnExitHandler = false;
         private Alnotor.Warehouse.Compact.Splash splash = null;
+        private System.Threading.ManualResetEvent splashCreated = new System.Threading.ManualResetEvent(false);
         private Alnotor.CompactForms.Label waitLabel = null;
         private System.ComponentModel.IContainer components;
 
         public BaseForm()
 		{
 			Assembly currentAssembly = System.Reflection.Assembly.GetExecutingAssembly();
-            Stream stream = currentAssembly.GetManifestResourceStream("WHClient.ms-pc2.ico");
-
-            Icon = new Icon(stream);
+            using (Stream stream = currentAssembly.GetManifestResourceStream("WHClient.ms-pc2.ico"))
+            {
+                Icon = new Icon(stream);
+            }
 
 			InitializeComponent();
 
@@ -59,17 +61,18 @@ namespace Alnotor.Warehouse.Compact
 
             int screenwidth = 240;
             int screenheight = 320;
+            int parsed;
 
             string strTemp = MainApp.Configuration.AppSettings["screenwidth"];
             if (!string.IsNullOrEmpty(strTemp))
             {
-                int.TryParse(strTemp, out screenwidth);
+                if (int.TryParse(strTemp, out parsed)) screenwidth = parsed;
             }
 
             strTemp = MainApp.Configuration.AppSettings["screenheight"];
             if (!string.IsNullOrEmpty(strTemp))
             {
-                int.TryParse(strTemp, out screenheight);
+                if (int.TryParse(strTemp, out parsed)) screenheight = parsed;
             }
 				
             Size = new Size(screenwidth, screenheight);
@@ -631,11 +634,14 @@ namespace Alnotor.Warehouse.Compact
         public void ShowSplashScreen()
         {
             splash = new Splash();
+            splashCreated.Set();
             Application.Run(splash);
         }
 
         public void RemoveSplashScreen()
         {
+            // A quick start may come here before the splash thread has made the splash.
+            splashCreated.WaitOne();
             if (splash == null) return;
 
             this.splash.Invoke(new EventHandler(splash.KillMe));
@@ -689,10 +695,10 @@ namespace Alnotor.Warehouse.Compact
             {
                 this.waitLabel = new Alnotor.CompactForms.Label();
                 this.Controls.Add(this.waitLabel);
+                this.waitLabel.Font = new System.Drawing.Font("Tahoma", 8F, System.Drawing.FontStyle.Bold);
             }
 
             this.waitLabel.ForeColor = foreColor;
-            this.waitLabel.Font = new System.Drawing.Font("Tahoma", 8F, System.Drawing.FontStyle.Bold);
             this.waitLabel.TextAlign = ContentAlignment.TopCenter;
             this.waitLabel.Width = this.Width - 8;
             this.waitLabel.Text = strText;
