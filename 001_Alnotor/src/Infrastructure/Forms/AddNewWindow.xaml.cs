@@ -407,7 +407,15 @@ namespace Alnotor.Infrastructure.Forms
 
                 if(ByTemplate)
                 {
-                    bool instalResult = SelectedTemplate.InstallByTemplate(appInstance, appSettings, null);
+                    bool instalResult = false;
+                    try
+                    {
+                        instalResult = SelectedTemplate.InstallByTemplate(appInstance, appSettings, null);
+                    }
+                    catch (Exception ex)
+                    {
+                        Log.Write("AddNewWindow::FinishCreating: the template refused the install", ex);
+                    }
                     if (!instalResult)
                     {
                         MessageBox.Show("Установка отменена правилами шаблона.\r\nПодробнее см. в логе", "Установка базы MobileSMARTS", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -427,7 +435,15 @@ namespace Alnotor.Infrastructure.Forms
                             continue;
                         }
 
-                        bool installResult = InstallByFolder(appInstance, appSettings, appTemplate);
+                        bool installResult = false;
+                        try
+                        {
+                            installResult = InstallByFolder(appInstance, appSettings, appTemplate);
+                        }
+                        catch (Exception ex)
+                        {
+                            Log.Write("AddNewWindow::FinishCreating: the template refused the folder", ex);
+                        }
                         if (!installResult)
                         {
                             MessageBox.Show("Добавление отменено правилами шаблона.\r\nПодробнее см. в логе", "Добавление базы MobileSMARTS", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -442,7 +458,8 @@ namespace Alnotor.Infrastructure.Forms
                 else if(ByRemoteConnection)
                 {
                     // Failure to reach the server is logged and swallowed; the base is still
-                    // returned, just without a template hook.
+                    // returned, just without a template hook. A hook's own exception is logged
+                    // as its refusal.
                     try
                     {
                         var svc = ManagerService.CreateManagerService(appSettings.MSServerAddress);
@@ -455,7 +472,15 @@ namespace Alnotor.Infrastructure.Forms
                                 continue;
                             }
 
-                            var installResult = this.InstallByRemoteConnection(appInstance, appSettings, appTemplate);
+                            var installResult = false;
+                            try
+                            {
+                                installResult = this.InstallByRemoteConnection(appInstance, appSettings, appTemplate);
+                            }
+                            catch (Exception ex)
+                            {
+                                Log.Write("AddNewWindow::FinishCreating: the template refused the connection", ex);
+                            }
                             if(!installResult)
                             {
                                 MessageBox.Show("Подключение отменено правилами шаблона.\r\nПодробнее см. в логе", "Подключение базы MobileSMARTS", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -589,6 +614,7 @@ namespace Alnotor.Infrastructure.Forms
             {
                 FolderPath = dlg.SelectedPath;
             }
+            dlg.Dispose();
         }
 
         private void tb_Keydown(object sender, KeyEventArgs e)

@@ -80,6 +80,7 @@ namespace Alnotor.Infrastructure.Forms
             {
                 Folder = dlg.SelectedPath;
             }
+            dlg.Dispose();
         }
 
         private void tb_Keydown(object sender, KeyEventArgs e)

@@ -95,8 +95,9 @@ namespace Alnotor.Infrastructure.Forms
         }
 
         /// <summary>
-        /// Equality is by Instance.Id, so a wrapper rebuilt for the same instance counts as equal.
-        /// Wrappers with a null Instance are never equal, not even to themselves.
+        /// Equality is by Instance.Id, so a wrapper rebuilt for the same instance counts as equal
+        /// and has the same hash code. Wrappers with a null Instance are never equal, not even to
+        /// themselves.
         /// </summary>
         public override bool Equals(object obj)
         {
@@ -105,6 +106,12 @@ namespace Alnotor.Infrastructure.Forms
             if (Instance == null || id.Instance == null) return false;
             if (Instance.Id == id.Instance.Id) return true;
             return false;
+        }
+
+        public override int GetHashCode()
+        {
+            if (Instance == null || Instance.Id == null) return 0;
+            return Instance.Id.GetHashCode();
         }
     }
 }

@@ -97,6 +97,13 @@ namespace System.Windows
                 if (parent != null)
                     return parent;
             }
+            FrameworkContentElement frameContentParent = element.Parent as FrameworkContentElement;
+            if (frameContentParent != null)
+            {
+                parent = frameContentParent.FindParent<TParent>();
+                if (parent != null)
+                    return parent;
+            }
             FrameworkElement frameTemplateParent = element.TemplatedParent as FrameworkElement;
             if (frameTemplateParent != null)
             {

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -19,12 +20,12 @@ namespace Alnotor.Windows.Controls
         }
 
         /// <summary>
-        /// Detaches the handlers attached on open. Every open attaches them again, so without this
-        /// they would stack up across openings.
+        /// Detaches the handlers attached on open. It is wired to the menu that the control starts
+        /// with; later menus keep theirs, and each open takes off those of the open before.
         /// </summary>
         void ContextMenu_Closed(object sender, RoutedEventArgs e)
         {
-            foreach (MenuItem item in ContextMenu.Items)
+            foreach (MenuItem item in ContextMenu.Items.OfType<MenuItem>())
             {
                 if (item.Command != null)
                     item.Click -= new RoutedEventHandler(menuItem_Click);
@@ -74,10 +75,12 @@ namespace Alnotor.Windows.Controls
 
             this.ContextMenu.IsOpen = false;
             this.ContextMenu.PlacementTarget = null;
-            // Only items with a Command get the handler. Clicking one makes its command the main
-            // button's command. The cast assumes every item is a MenuItem.
-            foreach (MenuItem item in ContextMenu.Items)
+            // Only menu items with a Command get the handler. Clicking one makes its command the
+            // main button's command. Separators and other items are passed over. The handler
+            // attached at an earlier opening is taken off first, so that each item holds it once.
+            foreach (MenuItem item in ContextMenu.Items.OfType<MenuItem>())
             {
+                item.Click -= new RoutedEventHandler(menuItem_Click);
                 if (item.Command != null)
                     item.Click += new RoutedEventHandler(menuItem_Click);
             }
