@@ -70,7 +70,7 @@ namespace Alnotor.Infrastructure.Forms
             if (!alreadyInstalled)
             {
                 var tmplPath = manager.GetTemplatesPath();
-                var filename = String.Format("{0}_{1}.mstmpl", System.IO.Path.GetFileNameWithoutExtension(App.Argument), tmpl.AppDescription.AppVersion.ToString());
+                var filename = String.Format("{0}_{1}.mstmpl", System.IO.Path.GetFileNameWithoutExtension(App.Argument), tmpl.AppDescription.AppVersion);
                 var newFile = System.IO.Path.Combine(tmplPath, filename);
                 File.Copy(App.Argument, newFile, true);
 
@@ -101,7 +101,7 @@ namespace Alnotor.Infrastructure.Forms
             }
             else
             {
-                MessageBox.Show(String.Format("Установка отменена правилами шаблона.\r\nПодробнее см. в логе"), "Установка базы MobileSMARTS", MessageBoxButton.OK, MessageBoxImage.Warning);
+                MessageBox.Show("Установка отменена правилами шаблона.\r\nПодробнее см. в логе", "Установка базы MobileSMARTS", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }
 
@@ -500,8 +500,7 @@ namespace Alnotor.Infrastructure.Forms
             wnd.DataContext = SelectedInstance.Instance;
             wnd.ShowDialog();
 
-            var inst = SelectedInstance.Instance;
-            var sett = inst.GetSettings();
+            SelectedInstance.Instance.GetSettings();
         }
     }
 }

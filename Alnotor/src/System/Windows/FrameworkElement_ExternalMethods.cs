@@ -46,8 +46,7 @@ namespace System.Windows
                 return element.TemplatedParent as TParent;
             }
 
-            TParent parent;
-            parent = null;
+            TParent parent = null;
             FrameworkElement frameParent = element.Parent as FrameworkElement;
             if (frameParent != null)
             {
@@ -88,8 +87,7 @@ namespace System.Windows
             {
                 return element.TemplatedParent as TParent;
             }
-            TParent parent;
-            parent = null;
+            TParent parent = null;
             FrameworkElement frameParent = element.Parent as FrameworkElement;
             if (frameParent != null)
             {
