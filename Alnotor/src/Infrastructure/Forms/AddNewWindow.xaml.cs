@@ -174,9 +174,9 @@ namespace Alnotor.Infrastructure.Forms
             {
                 if (State == 1)
                 {
-                    if (rbutton1.IsChecked != null)
+                    if (byFolderRadioButton.IsChecked != null)
                     {
-                        return rbutton1.IsChecked.Value;
+                        return byFolderRadioButton.IsChecked.Value;
                     }
                 }
                 return false;
@@ -188,9 +188,9 @@ namespace Alnotor.Infrastructure.Forms
             {
                 if (State == 1)
                 {
-                    if (rbutton2.IsChecked != null)
+                    if (byTemplateRadioButton.IsChecked != null)
                     {
-                        return rbutton2.IsChecked.Value;
+                        return byTemplateRadioButton.IsChecked.Value;
                     }
                 }
                 return false;
@@ -204,9 +204,9 @@ namespace Alnotor.Infrastructure.Forms
         {
             get
             {
-                if (rbutton3.IsChecked != null)
+                if (byRemoteConnectionRadioButton.IsChecked != null)
                 {
-                    return rbutton3.IsChecked.Value;
+                    return byRemoteConnectionRadioButton.IsChecked.Value;
                 }
                 return false;
             }

@@ -265,24 +265,24 @@ namespace Alnotor.Infrastructure.Forms
 
             var errorInstances = new List<InstanceDisplay>();
 
-            var instances1 = GetCustomInstances(instances, (inst, instSettings) => !instSettings.ServerMode, errorInstances);
-            if (instances1.Count > 0)
+            var noServerInstances = GetCustomInstances(instances, (inst, instSettings) => !instSettings.ServerMode, errorInstances);
+            if (noServerInstances.Count > 0)
             {
-                var grp = new InstanceGroup() { Name = "Без сервера", AppInstances = instances1 };
+                var grp = new InstanceGroup() { Name = "Без сервера", AppInstances = noServerInstances };
                 treeContent.Add(grp);
             }
 
-            var instances2 = GetCustomInstances(instances,(inst, instSettings) => instSettings.LocalServerMode, errorInstances );
-            if (instances2.Count > 0)
+            var localServerInstances = GetCustomInstances(instances,(inst, instSettings) => instSettings.LocalServerMode, errorInstances );
+            if (localServerInstances.Count > 0)
             {
-                var grp = new InstanceGroup() { Name = "Локальный сервер", AppInstances = instances2 };
+                var grp = new InstanceGroup() { Name = "Локальный сервер", AppInstances = localServerInstances };
                 treeContent.Add(grp);
             }
 
-            var instances3 = GetCustomInstances(instances,(inst, instSettings) => instSettings.RemoteServerMode, errorInstances );
-            if(instances3.Count > 0)
+            var remoteServerInstances = GetCustomInstances(instances,(inst, instSettings) => instSettings.RemoteServerMode, errorInstances );
+            if(remoteServerInstances.Count > 0)
             {
-                var grp = new InstanceGroup() { Name = "Удаленное подключение", AppInstances = instances3 };
+                var grp = new InstanceGroup() { Name = "Удаленное подключение", AppInstances = remoteServerInstances };
                 treeContent.Add(grp);
             }
 
