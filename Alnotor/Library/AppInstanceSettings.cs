@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Net;
 using System.Xml.Serialization;
 
 namespace Alnotor.Infrastructure
@@ -23,7 +24,7 @@ namespace Alnotor.Infrastructure
         /// </summary>
         public void ValidateServersPorts()
         {
-            if (Port < 1 || Port > 65535)
+            if (Port < 1 || Port > IPEndPoint.MaxPort)
             {
                 Port = DefaultPort;
             }

@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Net;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
@@ -65,7 +66,7 @@ namespace Alnotor.Infrastructure.Forms
         private ValidationResult ValidatePort(object value, CultureInfo cultureInfo)
         {
             int port;
-            if (!int.TryParse(value as string, out port) || port < 1 || port > 65535)
+            if (!int.TryParse(value as string, out port) || port < 1 || port > IPEndPoint.MaxPort)
             {
                 return new ValidationResult(false, "Порт должен быть числом от 1 до 65535.");
             }
