@@ -29,8 +29,7 @@ namespace Alnotor.Warehouse.Compact
 
         public BaseForm()
 		{
-			Assembly currentAssembly = System.Reflection.Assembly.GetExecutingAssembly();
-            using (Stream stream = currentAssembly.GetManifestResourceStream("WHClient.ms-pc2.ico"))
+            using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("WHClient.ms-pc2.ico"))
             {
                 Icon = new Icon(stream);
             }
@@ -405,7 +404,7 @@ namespace Alnotor.Warehouse.Compact
             if (Environment.Users.Count == 1)
             {
                 if (Environment.Users[0].Password == ""
-                    || Environment.Users[0].Password == MD5.Digest("").ToString() || Environment.Users[0].Password == MD5.Digest(" ").ToString())
+                    || Environment.Users[0].Password == MD5.Digest("") || Environment.Users[0].Password == MD5.Digest(" "))
                 {
                     FormStack.Session["currentUser"] = Environment.Users[0];
                     PostLogin();
@@ -417,7 +416,7 @@ namespace Alnotor.Warehouse.Compact
             {
                 string name = ((System.Net.NetworkCredential)MainApp.DataStorage.Credentials).UserName;
                 string password = ((System.Net.NetworkCredential)MainApp.DataStorage.Credentials).Password;
-                string passmd5 = MD5.Digest(password).ToString();
+                string passmd5 = MD5.Digest(password);
 
                 UserCollection users = Environment.Users.FindByPassword(passmd5);
                 foreach (User user in users)

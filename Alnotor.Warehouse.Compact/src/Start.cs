@@ -59,8 +59,7 @@ namespace Alnotor.Warehouse.Compact
                 return;
             }
 
-            string path = string.Empty;
-            path = System.Windows.Forms.Application.StartupPath;
+            string path = System.Windows.Forms.Application.StartupPath;
            
             Alnotor.LR.Initialize(Path.Combine(path, "lang.txt"));
 
@@ -126,8 +125,7 @@ namespace Alnotor.Warehouse.Compact
                     string userName = "";
                     try
                     {
-                        IntPtr ServerHandle = IntPtr.Zero;
-                        ServerHandle = OpenServer("");
+                        IntPtr ServerHandle = OpenServer("");
                         if (ServerHandle != IntPtr.Zero)
                         {
                             IntPtr buffer = IntPtr.Zero;
@@ -167,8 +165,7 @@ namespace Alnotor.Warehouse.Compact
         [SuppressMessage("Microsoft.Globalization", "CA2101:SpecifyMarshalingForPInvokeStringArguments", MessageId = "1")]
         public static IntPtr OpenServer(String Name)
         {
-            IntPtr server = WTSOpenServer(Name);
-            return server;
+            return WTSOpenServer(Name);
         }
 
         /// <summary>
