@@ -666,18 +666,18 @@ namespace Alnotor.Warehouse.Compact
 			{
 				if(this.Focused) return this;
 				
-				return FindFC(this.Controls);
+				return FindFocusedControl(this.Controls);
 			}
 		}
 		
-		private Control FindFC(Control.ControlCollection cols)
+		private Control FindFocusedControl(Control.ControlCollection controls)
 		{
-			foreach(Control contr in cols)
+			foreach(Control control in controls)
 			{
-				if(contr.Focused) return contr;
+				if(control.Focused) return control;
 				
-				Control ctrl = FindFC(contr.Controls);
-				if(ctrl!=null) return ctrl;
+				Control focused = FindFocusedControl(control.Controls);
+				if(focused!=null) return focused;
 			}
 			
 			return null;
